@@ -17,7 +17,11 @@ public enum LicenceReplyKind
     BadKey,
     InUse,
     Limited,
-    Unreachable
+    Unreachable,
+    Revoked,
+    Done = Ok,
+    Refused = BadKey,
+    DeviceLimit = Limited,
 }
 
 /// <summary>
@@ -53,4 +57,62 @@ internal sealed class ServiceAnswer
     [JsonPropertyName("max")] public int? Max { get; set; }
     [JsonPropertyName("error")] public string? Error { get; set; }
     [JsonPropertyName("message")] public string? Message { get; set; }
+}
+
+/// <summary>The licence service: moves a PC onto a key, and off it again.</summary>
+public interface ILicenceService
+{
+    Task<LicenceReply> ActivateAsync(string key, string device, string? name, CancellationToken cancellation = default);
+
+    Task<LicenceReply> ReleaseAsync(string key, string device, CancellationToken cancellation = default);
+}
+
+/// <summary>
+/// Talks to the licence service over HTTP: each call posts an <see cref="ActivateRequest"/> and
+/// sorts the <see cref="ServiceAnswer"/> into a <see cref="LicenceReply"/>. A failed connection or
+/// an answer that can't be read is Unreachable.
+/// </summary>
+public sealed class HttpLicenceService(string serviceUrl, HttpMessageHandler? handler) : ILicenceService
+{
+    private readonly HttpClient _http = new(handler ?? new HttpClientHandler { AllowAutoRedirect = false })
+    {
+        BaseAddress = new Uri(serviceUrl.EndsWith('/') ? serviceUrl : serviceUrl + "/"),
+        Timeout = TimeSpan.FromSeconds(30),
+    };
+
+    public Task<LicenceReply> ActivateAsync(string key, string device, string? name, CancellationToken cancellation = default) =>
+        PostAsync("api/licence/activate", new ActivateRequest { Key = key, Device = device, Name = name }, cancellation);
+
+    public Task<LicenceReply> ReleaseAsync(string key, string device, CancellationToken cancellation = default) =>
+        PostAsync("api/licence/release", new ActivateRequest { Key = key, Device = device }, cancellation);
+
+    private async Task<LicenceReply> PostAsync(string path, ActivateRequest request, CancellationToken cancellation)
+    {
+        const string unreachable = "We couldn’t reach wellatec.com. Check the internet connection and try again.";
+        ServiceAnswer? answer;
+        try
+        {
+            using var reply = await _http.PostAsJsonAsync(path, request, cancellation).ConfigureAwait(false);
+            answer = await reply.Content.ReadFromJsonAsync<ServiceAnswer>(cancellation).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or JsonException or NotSupportedException
+            or (OperationCanceledException and not TaskCanceledException { CancellationToken.IsCancellationRequested: true }))
+        {
+            return new LicenceReply(LicenceReplyKind.Unreachable, unreachable);
+        }
+
+        if (answer is null)
+            return new LicenceReply(LicenceReplyKind.Unreachable, unreachable);
+        var message = answer.Message ?? "";
+        return answer.Error switch
+        {
+            null when answer.Activation is not null || answer.Released == true =>
+                new LicenceReply(LicenceReplyKind.Done, message, answer.Activation, answer.Active ?? 0, answer.Max ?? 0),
+            "revoked" => new LicenceReply(LicenceReplyKind.Revoked, message),
+            "device_limit" => new LicenceReply(LicenceReplyKind.DeviceLimit, message, null, answer.Active ?? 0, answer.Max ?? 0),
+            "in_use" => new LicenceReply(LicenceReplyKind.InUse, message),
+            null => new LicenceReply(LicenceReplyKind.Unreachable, unreachable),
+            _ => new LicenceReply(LicenceReplyKind.Refused, message.Length > 0 ? message : "This key isn’t valid."),
+        };
+    }
 }

@@ -172,7 +172,7 @@ public sealed class UpdateManager
         // fails verification still postpones the next automatic check by a day.
         _settings.LastUpdateCheck = DateTimeOffset.Now;
         return Evaluate(data, source, _currentVersion,
-            "arm64",
+            AppInfo.Architecture,
             Environment.OSVersion.Version.Build, _publicKey);
     }
 
