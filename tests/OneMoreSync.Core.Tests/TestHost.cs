@@ -9,7 +9,7 @@ internal sealed class RecordedNotes : INotifier
 {
     public readonly List<(string Title, string Body, string? Link)> Notes = [];
 
-    public void Notify(string title, string body, string kind, string? link = null)
+    public void Notify(string title, string body, string? kind = null, string? link = null)
     {
         lock (Notes) Notes.Add((title, body, link));
     }

@@ -7,7 +7,7 @@ namespace OneMoreSync.Core.Sync;
 /// <summary>Shows a desktop notification. The kind groups notifications; the link reopens a page.</summary>
 public interface INotifier
 {
-    void Notify(string title, string body, string kind, string? link = null);
+    void Notify(string title, string body, string? kind = null, string? link = null);
 }
 
 /// <summary>Receives the item a run is working on.</summary>

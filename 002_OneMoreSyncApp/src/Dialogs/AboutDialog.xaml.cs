@@ -1,7 +1,7 @@
 /*
  * Fills the about dialog once, when it is built, from app info, a greeting helper and the current
  * licence status, and leaves clicks to app-wide actions. The licence ID and the release button
- * appear only in the Licensed and OfflineGrace states. Each link button keeps its address in Tag,
+ * appear only in the Licensed and ActivationRequired states. Each link button keeps its address in Tag,
  * and both its tooltip and the shared click handler read it from there. The logo is chosen when
  * the dialog loads and again each time its effective theme changes.
  */
@@ -29,7 +29,7 @@ public sealed partial class AboutDialog : ContentDialog
         var status = AppHost.License.Status;
         // Offline grace counts as licensed here, so the ID and the release button show even though
         // the text asks the user to connect.
-        bool licensed = status.State is LicenseState.Licensed or LicenseState.OfflineGrace;
+        bool licensed = status.State is LicenseState.Licensed or LicenseState.ActivationRequired;
         // Any state not named below gets the trial-ended text. The trial count is pluralised, so 1
         // gives "1 day left" and 0 gives "0 days left".
         LicenseText.Text = status.State switch
@@ -37,7 +37,7 @@ public sealed partial class AboutDialog : ContentDialog
             LicenseState.Licensed => $"Licensed to {status.Licensee}",
             LicenseState.Trial => $"Trial: {status.TrialDaysLeft} day{(status.TrialDaysLeft == 1 ? "" : "s")} left",
             LicenseState.Revoked => "The licence was withdrawn",
-            LicenseState.OfflineGrace => "Connect once to activate",
+            LicenseState.ActivationRequired => "Connect once to activate",
             _ => "The 14-day trial has ended",
         };
         // Cleared when not licensed, so no stale or design-time text remains behind the collapsed

@@ -74,7 +74,7 @@ namespace OneMoreSync.App.Dialogs
             ProblemBar.IsOpen = problem != null && (a.Length > 0 || b.Length > 0);
             ProblemBar.Message = problem ?? "";
 
-            bool twoWay = SelectedMode == SyncMode.TwoWay;
+            bool twoWay = SelectedMode == SyncMode.Bidirectional;
             PurgeSwitch.IsEnabled = !twoWay;
             // Two-way sync forces purge off, and OnSave drops purge for two-way as well, so the
             // saved flag agrees either way.
@@ -168,7 +168,7 @@ namespace OneMoreSync.App.Dialogs
             _task.FolderAPath = Path.GetFullPath(a);
             _task.FolderBPath = Path.GetFullPath(b);
             _task.Mode = SelectedMode;
-            _task.PurgeDestination = PurgeSwitch.IsOn && _task.Mode != SyncMode.TwoWay;
+            _task.PurgeDestination = PurgeSwitch.IsOn && _task.Mode != SyncMode.Bidirectional;
             double hours = IntervalBox.Value;
             // An empty NumberBox gives NaN and falls back to 24; otherwise the value is rounded to
             // even and clamped, so 0.4 becomes 1, 2.5 becomes 2 and 9000 becomes 8760.

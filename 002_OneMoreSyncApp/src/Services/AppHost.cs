@@ -93,11 +93,11 @@ internal static class AppHost
         // Syncs ask the licence whether they may go on, and why not when
         // they have to stop.
         Coordinator.IsSyncingAllowed = () => License.CanContinueSyncing;
-        // Any state other than Withdrawn or CheckOverdue is reported as "Trial ended".
+        // Any state other than Revoked or ActivationRequired is reported as "Trial ended".
         Coordinator.LicenceStopReason = () => License.Status.State switch
         {
-            LicenseState.Withdrawn => "Licence withdrawn",
-            LicenseState.CheckOverdue => "Licence not activated",
+            LicenseState.Revoked => "Licence withdrawn",
+            LicenseState.ActivationRequired => "Licence not activated",
             _ => "Trial ended",
         };
         // A new licence unblocks the tasks that were waiting for one.
@@ -270,8 +270,8 @@ internal static class AppHost
                     Notifications.Notify("Syncing Is Switched Off",
                         licence switch
                         {
-                            LicenseState.Withdrawn => "The licence was withdrawn, so One More Sync isn’t syncing. Open One More Sync to enter a licence key.",
-                            LicenseState.CheckOverdue => "Connect this PC to the internet once to activate your licence. After that, One More Sync works offline.",
+                            LicenseState.Revoked => "The licence was withdrawn, so One More Sync isn’t syncing. Open One More Sync to enter a licence key.",
+                            LicenseState.ActivationRequired => "Connect this PC to the internet once to activate your licence. After that, One More Sync works offline.",
                             _ => "The 14-day trial has ended. Enter your licence key to keep syncing.",
                         },
                         link: "settings/licence");
@@ -543,7 +543,7 @@ internal static class AppHost
                         ],
                         defaultButtonIndex: 1, cancelButtonIndex: 1))
                     {
-                        case 0: choice = SyncProblemChoice.Retry; break;
+                        case 0: choice = SyncProblemChoice.TryAgain; break;
                         case 2: choice = SyncProblemChoice.SkipAll; break;
                         case 3: choice = SyncProblemChoice.StopSync; break;
                         default: choice = SyncProblemChoice.Skip; break;

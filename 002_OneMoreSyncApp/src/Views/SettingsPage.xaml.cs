@@ -250,13 +250,13 @@ public sealed partial class SettingsPage : Page
     private void ShowLicense()
     {
         LicenseStatus status = AppHost.License.Status;
-        // Enrolled and GracePeriod both count as holding a licence: the key row and Buy are hidden
+        // Licensed and ActivationRequired both count as holding a licence: the key row and Buy are hidden
         // and Release is shown.
-        bool active = status.State == LicenseState.Enrolled || status.State == LicenseState.GracePeriod;
+        bool active = status.State == LicenseState.Licensed || status.State == LicenseState.ActivationRequired;
 
         switch (status.State)
         {
-            case LicenseState.Enrolled:
+            case LicenseState.Licensed:
                 LicenseTitle.Text = "Licensed to " + status.Licensee;
                 // A provisional enrolment names the days left to go online, with "day" only for
                 // exactly 1, so 3 gives "within 3 days". Otherwise the last check-in date is added
@@ -265,7 +265,7 @@ public sealed partial class SettingsPage : Page
                     + (status.Provisional ? $" · this PC isn’t activated yet. Connect it to the internet once within {status.ProvisionalDaysLeft} day{(status.ProvisionalDaysLeft == 1 ? "" : "s")}." : status.CheckedIn is { } checkedIn ? $" · last checked {checkedIn.LocalDateTime:d}" : "");
                 break;
 
-            case LicenseState.GracePeriod:
+            case LicenseState.ActivationRequired:
                 LicenseTitle.Text = "Connect once to activate";
                 LicenseDetail.Text = "Connect this PC to the internet once to activate your licence. After that, One More Sync works offline."
                     + TrialDaysNote(status.TrialDaysLeft) + $" Licensed to {status.Licensee}, licence ID {status.LicenceId}.";

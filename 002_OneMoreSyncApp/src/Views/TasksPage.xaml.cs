@@ -79,7 +79,7 @@ public sealed partial class TasksPage : Page
     /// All three modes present means no direction filter; ActiveFilterCount counts any other set,
     /// including an empty one, as one filter.
     /// </summary>
-    private readonly HashSet<SyncMode> _directions = new() { SyncMode.TwoWay, SyncMode.MirrorAToB, SyncMode.MirrorBToA };
+    private readonly HashSet<SyncMode> _directions = new() { SyncMode.Bidirectional, SyncMode.AToB, SyncMode.BToA };
 
     private enum LastSyncFilter
     {
@@ -497,7 +497,7 @@ public sealed partial class TasksPage : Page
 
         // Directions are independent toggles, not a radio group, so any number of them can be
         // ticked at once.
-        foreach (var mode in new[] { SyncMode.TwoWay, SyncMode.MirrorAToB, SyncMode.MirrorBToA })
+        foreach (var mode in new[] { SyncMode.Bidirectional, SyncMode.AToB, SyncMode.BToA })
         {
             var item = new ToggleMenuFlyoutItem
             {
@@ -534,7 +534,7 @@ public sealed partial class TasksPage : Page
         _status = StatusFilter.All;
         // UnionWith puts back any removed mode and leaves the others, restoring the all-three set
         // that ActiveFilterCount treats as no filter.
-        _directions.UnionWith([SyncMode.TwoWay, SyncMode.MirrorAToB, SyncMode.MirrorBToA]);
+        _directions.UnionWith([SyncMode.Bidirectional, SyncMode.AToB, SyncMode.BToA]);
 
         BuildFilterMenu();
         RefreshNow();
@@ -662,7 +662,7 @@ public sealed partial class TasksPage : Page
         var saved = AppHost.Store.Get(edited.Id);
         if (saved is not null)
         {
-            await AppHost.FolderAccess.RevalidateAsync([saved], forceRecheck: false);
+            await AppHost.FolderAccess.RevalidateAsync([saved], isCompleteList: false);
         }
     }
 
