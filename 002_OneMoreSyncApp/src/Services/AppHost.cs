@@ -541,7 +541,7 @@ internal static class AppHost
                             "Skip All",
                             "Stop Sync",
                         ],
-                        defaultButtonIndex: 1, cancelButtonIndex: 1))
+                        defaultIndex: 1, cancelIndex: 1))
                     {
                         case 0: choice = SyncProblemChoice.TryAgain; break;
                         case 2: choice = SyncProblemChoice.SkipAll; break;

@@ -426,6 +426,45 @@ public sealed partial class TasksPage : Page
         + (_status == StatusFilter.All ? 0 : 1)
         + (_directions.Count == 3 ? 0 : 1);
 
+    /// <summary>Whether the task passes the search and every filter.</summary>
+    private bool Matches(SyncTask task)
+    {
+        // Missing or unreachable folders count as disabled, as in the header counts.
+        var unavailable = !task.HasFolders || AppHost.FolderAccess.HasIssues(task.Id);
+        var age = DateTimeOffset.Now - task.LastSyncedAt;
+        return (_search.Length == 0
+                || task.DisplayName.Contains(_search, StringComparison.OrdinalIgnoreCase)
+                || DemoPaths.Shown(task.FolderAPath).Contains(_search, StringComparison.OrdinalIgnoreCase)
+                || DemoPaths.Shown(task.FolderBPath).Contains(_search, StringComparison.OrdinalIgnoreCase))
+            && _lastSync switch
+            {
+                LastSyncFilter.NeverSynced => task.LastSyncedAt is null,
+                LastSyncFilter.HasSynced => task.LastSyncedAt is not null,
+                LastSyncFilter.Last24Hours => age <= TimeSpan.FromHours(24),
+                LastSyncFilter.Last7Days => age <= TimeSpan.FromDays(7),
+                _ => true,
+            }
+            && _folders switch
+            {
+                FoldersFilter.MissingOnly => unavailable,
+                FoldersFilter.AvailableOnly => !unavailable,
+                _ => true,
+            }
+            && _crc switch
+            {
+                CrcFilter.On => task.CrcVerificationEnabled,
+                CrcFilter.Off => !task.CrcVerificationEnabled,
+                _ => true,
+            }
+            && _status switch
+            {
+                StatusFilter.EnabledOnly => !unavailable && !task.IsPaused,
+                StatusFilter.DisabledOnly => unavailable || task.IsPaused,
+                _ => true,
+            }
+            && _directions.Contains(task.Mode);
+    }
+
     // ----------------------------------------------------------------
     // Filter menu
     // ----------------------------------------------------------------
