@@ -210,7 +210,7 @@ public sealed class AppRegistry
     /// <summary>
     /// The exception types treated as store failures by every getter and by Write.
     /// </summary>
-    internal static bool IsRegistryFailure(Exception ex)
+    public static bool IsRegistryFailure(Exception ex)
         => ex is IOException or UnauthorizedAccessException or System.Security.SecurityException
             or ObjectDisposedException;
 }

@@ -21,7 +21,6 @@ internal static unsafe class Win32
 
     public const uint WM_DEVICECHANGE = 0x0219;
     public const uint WM_POWERBROADCAST = 0x0218;
-    public const uint WM_QUERYENDSESSION = 0x0011;
     public const uint WM_ENDSESSION = 0x0016;
     public const uint WM_CONTEXTMENU = 0x007B;
     public const uint WM_LBUTTONUP = 0x0202;

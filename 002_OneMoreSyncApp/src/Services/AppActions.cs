@@ -28,7 +28,8 @@ internal static class AppActions
 
     public static void SetAllPaused(bool paused)
     {
-        foreach (var task in AppHost.Store.All())
+        // Tasks already in that state are left alone, so the store is written only for real changes.
+        foreach (var task in AppHost.Store.All().Where(t => t.IsPaused != paused))
             AppHost.Store.Update(task.Id, t => t.IsPaused = paused);
     }
 
@@ -38,12 +39,9 @@ internal static class AppActions
 
     public static void SyncAll()
     {
-        if (!AppHost.License.CanContinueSyncing) TellSyncingIsOff();
+        if (!AppHost.License.CanContinueSyncing) AppHost.TellSyncingIsOff();
         else _ = AppHost.Coordinator.SyncAllAsync();
     }
-
-    private static void TellSyncingIsOff()
-        => AppHost.Tell("Syncing Is Switched Off", "Enter your licence key to keep syncing.", "settings/licence");
 
     public static void ConfirmAndSync(Guid id)
     {
@@ -56,7 +54,7 @@ internal static class AppActions
                 AppHost.Tell("Sync Queued", "“" + task.DisplayName + "” is already syncing. It syncs again as soon as this run ends.", NotificationLinks.Task(id));
                 break;
             case SyncDispatchResult.BlockedByLicense:
-                TellSyncingIsOff();
+                AppHost.TellSyncingIsOff();
                 break;
             case SyncDispatchResult.BlockedByValidation:
                 NativeDialog.Inform("“" + task.DisplayName + "” can’t sync",
@@ -131,14 +129,15 @@ internal static class AppActions
                 return;
             }
 
-            SetUpdateStatus($"Version {update.Version.ToString(3)} is available.");
+            var version = update.Version.ToString(3);
+            SetUpdateStatus($"Version {version} is available.");
             if (!userInitiated)
             {
                 AppHost.Notifications.Notify("An Update Is Available",
-                    $"One More Sync {update.Version.ToString(3)} is ready to install.", "update", "update");
+                    $"One More Sync {version} is ready to install.", "update", "update");
                 return;
             }
-            if (!NativeDialog.Confirm($"Install One More Sync {update.Version.ToString(3)}?",
+            if (!NativeDialog.Confirm($"Install One More Sync {version}?",
                     update.Notes + "\n\nOne More Sync closes while the update is installed and starts again afterwards.", "Install", "Later"))
                 return;
 

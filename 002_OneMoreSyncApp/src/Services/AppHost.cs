@@ -263,18 +263,10 @@ internal static class AppHost
                 // cleared.
                 if (PendingUpdate is null) Updates.CleanUp();
 
-                var licence = License.Status.State;
                 // The warning is skipped when there are no tasks to sync.
                 if (!License.Status.AllowsSyncing && Store.Count > 0)
                 {
-                    Notifications.Notify("Syncing Is Switched Off",
-                        licence switch
-                        {
-                            LicenseState.Revoked => "The licence was withdrawn, so One More Sync isn’t syncing. Open One More Sync to enter a licence key.",
-                            LicenseState.ActivationRequired => "Connect this PC to the internet once to activate your licence. After that, One More Sync works offline.",
-                            _ => "The 14-day trial has ended. Enter your licence key to keep syncing.",
-                        },
-                        link: "settings/licence");
+                    TellSyncingIsOff();
                 }
             }
 
@@ -285,6 +277,20 @@ internal static class AppHost
         catch (Exception)
         {
         }
+    }
+
+    /// <summary>Says why the licence keeps syncing switched off; the notice opens the licence settings.</summary>
+    public static void TellSyncingIsOff()
+    {
+        var licence = License.Status.State;
+        Notifications.Notify("Syncing Is Switched Off",
+            licence switch
+            {
+                LicenseState.Revoked => "The licence was withdrawn, so One More Sync isn’t syncing. Open One More Sync to enter a licence key.",
+                LicenseState.ActivationRequired => "Connect this PC to the internet once to activate your licence. After that, One More Sync works offline.",
+                _ => "The 14-day trial has ended. Enter your licence key to keep syncing.",
+            },
+            link: "settings/licence");
     }
 
     public static async Task CheckLicenseAsync()
