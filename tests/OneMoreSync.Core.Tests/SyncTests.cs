@@ -111,6 +111,16 @@ public sealed class SyncTests : IDisposable
         Assert.True(File.Exists(Path.Combine(_host.Root, "b", "a.txt")));
         Assert.False(File.Exists(Path.Combine(_host.Root, "d", "c.txt")));
         Assert.Equal(recent.LastSyncedAt, _host.Store.Get(recent.Id)!.LastSyncedAt);
+
+        // A task whose check throws doesn't keep the tick from checking the others.
+        var first = _host.AddTask(_host.Folder("e", "e.txt"), _host.Folder("f"));
+        var second = _host.AddTask(_host.Folder("g", "g.txt"), _host.Folder("h"));
+        var checks = 0;
+        _host.Coordinator.IsSyncingAllowed = () => ++checks == 1 ? throw new IOException("unreadable") : true;
+        scheduler.CheckNow();
+        _host.WaitForRun(first.Id);
+        _host.WaitForRun(second.Id);
+        Assert.Single(new[] { "f", "h" }, name => Directory.GetFiles(Path.Combine(_host.Root, name)).Length == 1);
     }
 
     [Fact]

@@ -246,6 +246,12 @@ public sealed class SyncCoordinator(TaskStore store, AppSettings settings, SyncA
                 _queuedManual.Add(job.Id);
             }
             monitor.SetTaskQueued(job.Id, true);
+            // A run that ended between the failed claim and the add may have looked at the queue
+            // already, so the request is started here.
+            if (!IsInFlight(job.Id))
+            {
+                StartQueuedIfNeeded(job.Id);
+            }
             return SyncDispatchResult.Queued;
         }
 
@@ -926,8 +932,8 @@ public sealed class SyncCoordinator(TaskStore store, AppSettings settings, SyncA
             return;
         }
 
-        // If the queued sync could not start, clear its queued mark.
-        if (!store.Contains(id) || Sync(id) != SyncDispatchResult.Started)
+        // If the queued sync could neither start nor be queued again, clear its queued mark.
+        if (!store.Contains(id) || Sync(id) is not (SyncDispatchResult.Started or SyncDispatchResult.Queued))
         {
             monitor.SetTaskQueued(id, false);
         }

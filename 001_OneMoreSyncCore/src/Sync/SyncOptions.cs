@@ -44,5 +44,5 @@ public sealed record SyncOptions
     /// Runs after a destination folder must exist and before the file that needs it is
     /// copied.
     /// </summary>
-    internal Action<string>? BeforeCopy { get; }
+    internal Action<string>? BeforeCopy { get; init; }
 }

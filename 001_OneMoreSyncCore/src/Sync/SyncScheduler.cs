@@ -35,11 +35,16 @@ public sealed class SyncScheduler : IDisposable
         try
         {
             foreach (var task in _store.All())
-                _coordinator.MaybeSyncIfDue(task);
+            {
+                // One task's failure is logged and the rest of the tasks are still checked.
+                try { _coordinator.MaybeSyncIfDue(task); }
+                catch (Exception ex) { AppInfo.LogError("Scheduled check of " + task.DisplayName, ex); }
+            }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
             // Must never let an exception escape a timer callback.
+            AppInfo.LogError("Scheduled check", ex);
         }
     }
 
