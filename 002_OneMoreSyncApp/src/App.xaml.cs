@@ -75,9 +75,12 @@ public partial class App : Application
         string? Argument(string name)
         {
             int i = commandLine.IndexOf(name, StringComparison.OrdinalIgnoreCase);
-            // The value runs to the first space or quote, so "--open=abc def" yields "abc", and a
-            // name at the very end yields an empty string.
-            return i < 0 ? null : commandLine[(i + name.Length)..].Split([' ', '"'])[0];
+            // The value runs to the first space or quote, so "--open=abc def" yields "abc"; a
+            // quoted value runs to its closing quote. A name with no value counts as absent.
+            if (i < 0) return null;
+            var rest = commandLine[(i + name.Length)..];
+            var value = rest.StartsWith('"') ? rest[1..].Split('"')[0] : rest.Split([' ', '"'])[0];
+            return value.Length == 0 ? null : value;
         }
 
         if (Switch("--quit"))

@@ -81,7 +81,7 @@ internal static class AppActions
 
     public static void OpenLink(string url)
     {
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose(); }
         catch (Exception ex) { AppInfo.LogError("Opening " + url, ex); }
     }
 
@@ -98,7 +98,7 @@ internal static class AppActions
 
     private static void OpenExplorer(string arguments)
     {
-        try { Process.Start("explorer.exe", arguments); }
+        try { Process.Start("explorer.exe", arguments).Dispose(); }
         catch (Exception ex) { AppInfo.LogError("Opening File Explorer", ex); }
     }
 

@@ -274,8 +274,9 @@ internal static class AppHost
             if (Updates.IsAutomaticCheckDue)
                 await AppActions.CheckForUpdatesAsync(userInitiated: false);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            AppInfo.LogError("Housekeeping", ex);
         }
     }
 

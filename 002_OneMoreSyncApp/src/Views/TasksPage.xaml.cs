@@ -935,7 +935,7 @@ public sealed partial class TasksPage : Page
         {
             // ArgumentList passes the path as one argument, so spaces do not split it, and
             // Explorer is started directly rather than through the shell.
-            Process.Start(new ProcessStartInfo("explorer.exe") { ArgumentList = { path }, UseShellExecute = false });
+            Process.Start(new ProcessStartInfo("explorer.exe") { ArgumentList = { path }, UseShellExecute = false })?.Dispose();
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
         {
