@@ -28,15 +28,15 @@ public static class TaskValidation
             a = Standardized(pathA);
             b = Standardized(pathB);
         }
-        catch (Exception ex) when (ex is ArgumentException or System.IO.IOException or NotSupportedException)
+        catch (Exception ex) when (ex is ArgumentException or IOException or NotSupportedException)
         {
             return "One of the folder paths isn’t valid.";
         }
         // This check runs on the raw trimmed input because GetFullPath above has already turned
         // any relative path into an absolute one against the working directory.
-        if (!System.IO.Path.IsPathFullyQualified(pathA.Trim()))
+        if (!Path.IsPathFullyQualified(pathA.Trim()))
             return "Folder A needs a full path, such as D:\\Photos or \\\\server\\share.";
-        if (!System.IO.Path.IsPathFullyQualified(pathB.Trim()))
+        if (!Path.IsPathFullyQualified(pathB.Trim()))
             return "Folder B needs a full path, such as D:\\Photos or \\\\server\\share.";
         if (a == b) return "Folder A and Folder B are the same folder.";
         // For A = C:\DATA and B = C:\DATA\SUB, B starts with C:\DATA\, so it is inside A; C:\DATA2
@@ -54,13 +54,13 @@ public static class TaskValidation
     {
         try
         {
-            var fullA = System.IO.Path.GetFullPath(pathA.Trim());
-            var fullB = System.IO.Path.GetFullPath(pathB.Trim());
+            var fullA = Path.GetFullPath(pathA.Trim());
+            var fullB = Path.GetFullPath(pathB.Trim());
             // If either folder's identity can't be read, this check gives no answer instead of a
             // guess.
             if (FolderIdentity.Of(fullA) is not { } identityA || FolderIdentity.Of(fullB) is not { } identityB)
                 return null;
-            if (identityA.Item1 == identityB.Item1 && identityA.Item2 == identityB.Item2)
+            if (identityA.Volume == identityB.Volume && identityA.File == identityB.File)
                 return "Folder A and Folder B are the same folder, reached under two different names.";
             // Where each drive letter really points.
             if (FolderIdentity.ResolvedPath(fullA) is { } resolvedA
@@ -75,7 +75,7 @@ public static class TaskValidation
                 return "One folder is inside the other, reached under a different name. Choose two separate folders.";
             return null;
         }
-        catch (Exception ex) when (ex is ArgumentException or System.IO.IOException
+        catch (Exception ex) when (ex is ArgumentException or IOException
             or NotSupportedException or UnauthorizedAccessException)
         {
             // Each of these failures returns null, the same answer as when no overlap is found, so
@@ -93,8 +93,8 @@ public static class TaskValidation
     {
         // Normalize uses form C, so a decomposed Ä becomes the single composed character before
         // any comparison.
-        var full = System.IO.Path.GetFullPath(path.Trim()).Normalize();
-        var root = System.IO.Path.GetPathRoot(full) ?? "";
+        var full = Path.GetFullPath(path.Trim()).Normalize();
+        var root = Path.GetPathRoot(full) ?? "";
         // The root keeps its separator, so C:\ stays C:\ while C:\Data\ becomes C:\Data; trimming
         // the root would leave C:, a different path.
         if (full.Length > root.Length) full = full.TrimEnd('\\', '/');

@@ -120,8 +120,8 @@ public sealed class UpdateManager
     /// </remarks>
     public bool IsAutomaticCheckDue
         => _settings.AutomaticUpdateChecks
-            && (_settings.LastUpdateCheck is not { } checked_
-            || DateTimeOffset.Now - checked_ >= AutomaticCheckInterval || checked_ > DateTimeOffset.Now);
+            && (_settings.LastUpdateCheck is not { } lastCheck
+            || DateTimeOffset.Now - lastCheck >= AutomaticCheckInterval || lastCheck > DateTimeOffset.Now);
 
     /// <summary>Looks for a newer version and checks that it really comes from the publisher.</summary>
     public async Task<UpdateCheckResult> CheckAsync(CancellationToken cancellation = default)
