@@ -8,6 +8,7 @@
  * interrupted tasks into the cut-off set that ResumeCutOff later drains. RecoverInterruptedSyncs
  * must run once at start, before any sync.
  */
+using System.Text;
 using OneMoreSync.Core.Models;
 using OneMoreSync.Core.Storage;
 
@@ -85,7 +86,7 @@ public sealed class SyncCoordinator(TaskStore store, AppSettings settings, SyncA
     private readonly INotifier notifier = notifier;
     #endregion
 
-    #region Notifications and availability monitoring
+    #region Notifications
 
     /// <summary>Sends a desktop notification, logging - never surfacing - a failure.</summary>
     private void Notify(string title, string body, string? link = null)
@@ -203,7 +204,7 @@ public sealed class SyncCoordinator(TaskStore store, AppSettings settings, SyncA
     }
     #endregion
 
-    #region Sync Now and Sync All
+    #region Sync Now
 
     /// <summary>Sync one task now, on a background thread, or queue it if it is already running.</summary>
     public SyncDispatchResult Sync(Guid taskId)
@@ -553,7 +554,7 @@ public sealed class SyncCoordinator(TaskStore store, AppSettings settings, SyncA
         }
 
         // The first 50 problems go to the diagnostic log.
-        var detail = new System.Text.StringBuilder();
+        var detail = new StringBuilder();
         detail.Append(result.Failed).Append(" item(s) could not be synced.");
         // With 73 problems and Failed at 73, the log holds 50 detail lines followed by "…and 23
         // more."
@@ -815,7 +816,6 @@ public sealed class SyncCoordinator(TaskStore store, AppSettings settings, SyncA
         };
 
         return new Job(
-
             Id: task.Id,
             Name: task.DisplayName,
             FolderA: task.FolderAPath,

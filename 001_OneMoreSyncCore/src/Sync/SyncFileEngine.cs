@@ -13,6 +13,7 @@ using System.Buffers;
 using System.IO;
 using System.IO.Enumeration;
 using System.IO.Hashing;
+using OneMoreSync.Core.Interop;
 
 namespace OneMoreSync.Core.Sync;
 
@@ -447,8 +448,8 @@ public static class SyncFileEngine
         // FolderIdentity.Of is read for each root before scanning and again after both scans. The
         // purge proceeds only when each pair is non-null and equal, so a root whose identity value
         // changed in between gets no deletions.
-        var sourceIdentity = OneMoreSync.Core.Interop.FolderIdentity.Of(source);
-        var destinationIdentity = OneMoreSync.Core.Interop.FolderIdentity.Of(destination);
+        var sourceIdentity = FolderIdentity.Of(source);
+        var destinationIdentity = FolderIdentity.Of(destination);
         // Both scans use the same hidden and ignore filters as the copy pass, as well as the link
         // and hidden-system skips. Items excluded there never appear in destinationScan and are
         // never candidates for deletion.
@@ -469,9 +470,9 @@ public static class SyncFileEngine
         // next to a non-empty destination is never taken as a reason to wipe it.
         var safe = !sourceScan.HadErrors && !destinationScan.HadErrors &&
             sourceIdentity is not null &&
-            sourceIdentity == OneMoreSync.Core.Interop.FolderIdentity.Of(source) &&
+            sourceIdentity == FolderIdentity.Of(source) &&
             destinationIdentity is not null &&
-            destinationIdentity == OneMoreSync.Core.Interop.FolderIdentity.Of(destination) &&
+            destinationIdentity == FolderIdentity.Of(destination) &&
             (sourceScan.Paths.Count != 0 || destinationScan.Paths.Count <= 0);
         // Example: a source scan with 0 paths next to a destination scan with 3 fails the last
         // test; 0 next to 0 passes, with nothing to delete.
@@ -1120,7 +1121,7 @@ public static class SyncFileEngine
         try
         {
             // Copy into a temporary beside the destination; the cancel flag is passed along.
-            OneMoreSync.Core.Interop.NativeFile.Copy(source, temporary, isCancelled);
+            NativeFile.Copy(source, temporary, isCancelled);
             if (isCancelled?.Invoke() == true)
             {
                 throw new OperationCanceledException();
@@ -1280,7 +1281,7 @@ public static class SyncFileEngine
     public static bool IsVolumeNearlyFull(string path)
     {
         // A null from FreeBytes reads as not nearly full.
-        var free = OneMoreSync.Core.Interop.NativeFile.FreeBytes(path);
+        var free = NativeFile.FreeBytes(path);
         return free is { } bytes && bytes < MinimumFreeBytes;
     }
 

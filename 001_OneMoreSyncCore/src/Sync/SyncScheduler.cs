@@ -15,7 +15,7 @@ public sealed class SyncScheduler : IDisposable
 {
     private readonly TaskStore _store;
     private readonly SyncCoordinator _coordinator;
-    private System.Threading.Timer? _timer;
+    private Timer? _timer;
 
     public SyncScheduler(TaskStore store, SyncCoordinator coordinator)
     {
@@ -27,7 +27,7 @@ public sealed class SyncScheduler : IDisposable
     {
         // A second Start call keeps the running timer instead of adding another one.
         if (_timer is not null) return;
-        _timer = new System.Threading.Timer(_ => CheckNow(), null, TimeSpan.FromSeconds(45), TimeSpan.FromMinutes(1));
+        _timer = new Timer(_ => CheckNow(), null, TimeSpan.FromSeconds(45), TimeSpan.FromMinutes(1));
     }
 
     public void CheckNow()
