@@ -24,9 +24,6 @@ using OneMoreSync.Core;
 using WinRT.Interop;
 using OneMoreSync.Core.Models;
 using OneMoreSync.Core.Storage;
-using System;
-using System.Threading.Tasks;
-
 
 namespace OneMoreSync.App;
 
@@ -52,8 +49,8 @@ public sealed partial class MainWindow
         // AppTitleBar becomes the drag region, because the content now covers the system title
         // bar.
         SetTitleBar(AppTitleBar);
-        AppWindow.TitleBar.PreferredHeightOption = TitleBarHeightOption.Standard; 
-        AppWindow.SetIcon(System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "AppIcon.ico"));
+        AppWindow.TitleBar.PreferredHeightOption = TitleBarHeightOption.Standard;
+        AppWindow.SetIcon(Path.Combine(AppContext.BaseDirectory, "Assets", "AppIcon.ico"));
 
         // The minimum size is applied only when the presenter is overlapped.
         if (AppWindow.Presenter is OverlappedPresenter presenter)
@@ -109,8 +106,6 @@ public sealed partial class MainWindow
         var width = (int)(1040 * scale);
         var height = (int)(760 * scale);
 
-        var appWindow = this.AppWindow;
-
         // Example of a rejected placement: with the work area at X 0 and a saved rect at X -1000
         // with width 1000, the right edge is 0, which is not greater than 80. The window is then
         // centred instead.
@@ -128,11 +123,11 @@ public sealed partial class MainWindow
 
             if (visible)
             {
-                appWindow.MoveAndResize(rect);
+                AppWindow.MoveAndResize(rect);
 
                 // Maximising after MoveAndResize means that restoring the window returns it to the
                 // saved normal rect.
-                if (saved.Maximized && appWindow.Presenter is OverlappedPresenter p)
+                if (saved.Maximized && AppWindow.Presenter is OverlappedPresenter p)
                 {
                     p.Maximize();
                 }
@@ -144,11 +139,11 @@ public sealed partial class MainWindow
         // Fallback path: the window is centred on its display, and each side is kept at least 40
         // px smaller than the work area. Example at scale 1 on a 1366 by 728 work area: 1040 by
         // 688 at offset (163, 20).
-        var work = DisplayArea.GetFromWindowId(appWindow.Id, DisplayAreaFallback.Primary).WorkArea;
+        var work = DisplayArea.GetFromWindowId(AppWindow.Id, DisplayAreaFallback.Primary).WorkArea;
         width = Math.Min(width, work.Width - 40);
         height = Math.Min(height, work.Height - 40);
 
-        appWindow.MoveAndResize(new Windows.Graphics.RectInt32(
+        AppWindow.MoveAndResize(new Windows.Graphics.RectInt32(
             work.X + (work.Width - width) / 2,
             work.Y + (work.Height - height) / 2,
             width,

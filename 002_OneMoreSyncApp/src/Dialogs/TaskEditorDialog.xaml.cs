@@ -56,7 +56,7 @@ namespace OneMoreSync.App.Dialogs
                 int i = ModeButtons.SelectedIndex;
                 // Any index outside the three radio buttons, such as -1 when none is selected,
                 // falls back to the enum's zero value.
-                return i is >= 0 and <= 2 ? (SyncMode)ModeButtons.SelectedIndex : default;
+                return i is >= 0 and <= 2 ? (SyncMode)i : default;
             }
         }
 

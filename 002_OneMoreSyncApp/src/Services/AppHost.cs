@@ -56,7 +56,7 @@ internal static class AppHost
     /// installed, if any.</summary>
     public static AvailableUpdate? PendingUpdate { get; set; }
     /// <summary>Raised when a downloaded update becomes available.</summary>
-    public static event System.Action? PendingUpdateChanged;
+    public static event Action? PendingUpdateChanged;
     public static TrayIcon Tray { get; } = new();
     /// <summary>
     /// Null whenever no window is open. ShowMainWindow sets it, and the window's Closed handler
@@ -171,7 +171,7 @@ internal static class AppHost
         {
             // The tick does nothing unless a run is cut off or some task's folders report issues.
             if (Coordinator.HasCutOffRuns ||
-                System.Linq.Enumerable.Any(Store.All(), t => FolderAccess.HasIssues(t.Id)))
+                Store.All().Any(t => FolderAccess.HasIssues(t.Id)))
                 ScheduleRevalidation(TimeSpan.FromSeconds(1), alsoCheckSchedule: true);
         };
         periodic.Start();
@@ -358,12 +358,11 @@ internal static class AppHost
                 await FolderAccess.RevalidateAllAsync();
                 // Folders that are back let syncs that were cut off carry on
                 // from where they stopped.
-                var postRevalidation = System.Threading.Tasks.Task.Run(() => Coordinator.ResumeCutOff());
-                await postRevalidation;
+                await Task.Run(() => Coordinator.ResumeCutOff());
 
                 // Let the scheduler look for due work, off the dispatcher
                 // thread.
-                if (alsoCheckSchedule) await System.Threading.Tasks.Task.Run(Scheduler.CheckNow);
+                if (alsoCheckSchedule) await Task.Run(Scheduler.CheckNow);
             }
             catch (Exception ex) { AppInfo.LogError("Checking the folders", ex); }
         };

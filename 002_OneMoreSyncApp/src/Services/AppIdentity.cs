@@ -36,7 +36,7 @@ internal static class AppIdentity
 
     private static string MakeSuffix()
     {
-        var registry = new AppRegistry((string?)null);
+        var registry = new AppRegistry();
         if (registry.IsDefaultRoot) return "";
 
         var bytes = System.Security.Cryptography.SHA256.HashData(

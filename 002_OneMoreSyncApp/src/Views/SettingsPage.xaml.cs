@@ -283,7 +283,7 @@ public sealed partial class SettingsPage : Page
 
             // Any state not matched above ends up here.
             default:
-                LicenseTitle.Text = $"The {14}-day trial has ended";
+                LicenseTitle.Text = "The 14-day trial has ended";
                 LicenseDetail.Text = "Enter your licence key to keep syncing. Your sync tasks are kept.";
                 break;
         }
