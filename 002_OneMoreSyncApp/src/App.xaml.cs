@@ -7,16 +7,17 @@
  */
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
+using Microsoft.Windows.AppLifecycle;
+using OneMoreSync.App.Services;
 using OneMoreSync.Core;
 
 namespace OneMoreSync.App;
 
-
 public partial class App : Application
 {
-    private readonly Microsoft.Windows.AppLifecycle.AppInstance _instance;
+    private readonly AppInstance _instance;
 
-    public App(Microsoft.Windows.AppLifecycle.AppInstance instance)
+    public App(AppInstance instance)
     {
         _instance = instance;
         InitializeComponent();
@@ -29,7 +30,7 @@ public partial class App : Application
             // Marking the exception handled keeps the app running after it is logged.
             e.Handled = true;
         };
-        System.Threading.Tasks.TaskScheduler.UnobservedTaskException +=
+        TaskScheduler.UnobservedTaskException +=
             (_, e) => { AppInfo.LogError("Background task", e.Exception); e.SetObserved(); };
     }
 
@@ -37,7 +38,7 @@ public partial class App : Application
     {
         try
         {
-            Services.AppHost.Initialize();
+            AppHost.Initialize();
         }
         catch (Exception ex)
         {
@@ -49,17 +50,17 @@ public partial class App : Application
         // Honour the activation (protocol link, --open=, --quit …) whether this is
         // the first instance or a redirect from a launched one.
         _instance.Activated += (_, activation) =>
-            Services.AppHost.Dispatcher.TryEnqueue(() => Handle(activation, true));
+            AppHost.Dispatcher.TryEnqueue(() => Handle(activation, true));
         // This first call is not redirected, so an empty argument string falls back to the process
         // command line.
         Handle(_instance.GetActivatedEventArgs(), false);
     }
 
     /// <summary>Acts on startup flags and activation arguments (protocol link, --open=…).</summary>
-    private static void Handle(Microsoft.Windows.AppLifecycle.AppActivationArguments activation, bool redirected)
+    private static void Handle(AppActivationArguments activation, bool redirected)
     {
         string commandLine = "";
-        if (activation.Kind == Microsoft.Windows.AppLifecycle.ExtendedActivationKind.Launch &&
+        if (activation.Kind == ExtendedActivationKind.Launch &&
             activation.Data is Windows.ApplicationModel.Activation.ILaunchActivatedEventArgs launch)
             commandLine = launch.Arguments ?? "";
 
@@ -85,21 +86,21 @@ public partial class App : Application
 
         if (Switch("--quit"))
         {
-            Services.AppHost.Exit();
+            AppHost.Exit();
             return;
         }
 
         if (Switch("--sync-all"))
         {
-            Services.AppActions.SyncAll();
+            AppActions.SyncAll();
             return;
         }
 
         // An explicit --open= value takes precedence over a link found by LinkIn.
-        string? link = Argument("--open=") ?? Services.AppIdentity.LinkIn(commandLine);
+        string? link = Argument("--open=") ?? AppIdentity.LinkIn(commandLine);
         if (link is not null)
         {
-            Services.AppActions.Later(() => Services.AppHost.OpenLink(link));
+            AppActions.Later(() => AppHost.OpenLink(link));
             return;
         }
 
@@ -109,6 +110,6 @@ public partial class App : Application
             return;
         // A redirected activation with --background reaches this line and shows the window. A null
         // page leaves the page choice to ShowMainWindow.
-        Services.AppHost.ShowMainWindow(Switch("--settings") ? Services.AppPage.Settings : null);
+        AppHost.ShowMainWindow(Switch("--settings") ? AppPage.Settings : null);
     }
 }

@@ -21,7 +21,7 @@ public sealed partial class AboutDialog : ContentDialog
         InitializeComponent();
 
         VersionText.Text = $"Version {AppInfo.DisplayVersion} ({AppInfo.Architecture})";
-        GreetingText.Text = AboutGreeting.Hello(now: System.DateTime.Now, firstName: AboutGreeting.FirstName);
+        GreetingText.Text = AboutGreeting.Hello(now: DateTime.Now, firstName: AboutGreeting.FirstName);
         ThanksText.Text = AboutGreeting.Thanks;
         CopyrightText.Text = AppInfo.Copyright;
 
@@ -78,7 +78,7 @@ public sealed partial class AboutDialog : ContentDialog
     {
         // Any theme other than Dark, including the default, gets the light-background file.
         var file = ActualTheme == ElementTheme.Dark ? "CompanyLogo-dark.png" : "CompanyLogo.png";
-        CompanyLogo.Source = new BitmapImage(new System.Uri("ms-appx:///Assets/" + file));
+        CompanyLogo.Source = new BitmapImage(new Uri("ms-appx:///Assets/" + file));
     }
 
     // Releasing goes through our own ReleaseThisPcAsync instead of opening a web page, so there is

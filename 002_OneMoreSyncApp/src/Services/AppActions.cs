@@ -6,6 +6,7 @@
 using System.Diagnostics;
 using Microsoft.UI.Dispatching;
 using OneMoreSync.Core;
+using OneMoreSync.Core.Licensing;
 using OneMoreSync.Core.Models;
 using OneMoreSync.Core.Sync;
 
@@ -165,7 +166,7 @@ internal static class AppActions
     public static async Task TryActivationAgainAsync()
     {
         await AppHost.License.CheckInNowAsync();
-        if (AppHost.License.Status.State == Core.Licensing.LicenseState.ActivationRequired)
+        if (AppHost.License.Status.State == LicenseState.ActivationRequired)
             NativeDialog.Inform("This PC isn’t activated yet",
                 "One More Sync couldn’t reach wellatec.com. Check the internet connection and try again.");
     }

@@ -7,6 +7,7 @@
  * coordinator's idle check. After a successful swap it drops the old tasks' queued syncs, folder
  * access and availability records, then checks folder access again.
  */
+using Microsoft.Windows.Storage.Pickers;
 using OneMoreSync.App.Views;
 using OneMoreSync.Core;
 using OneMoreSync.Core.Models;
@@ -20,11 +21,11 @@ internal static class BackupActions
     {
         // The extension is stripped from the default name, which leaves DefaultFileExtension and
         // the .json type choice to supply it.
-        var picker = new Microsoft.Windows.Storage.Pickers.FileSavePicker(window.AppWindow.Id)
+        var picker = new FileSavePicker(window.AppWindow.Id)
         {
             SuggestedFileName = Path.GetFileNameWithoutExtension(BackupFile.DefaultFileName(DateTime.Now)),
             DefaultFileExtension = ".json",
-            SuggestedStartLocation = Microsoft.Windows.Storage.Pickers.PickerLocationId.DocumentsLibrary
+            SuggestedStartLocation = PickerLocationId.DocumentsLibrary
         };
         picker.FileTypeChoices.Add("One More Sync backup", [".json"]);
 
@@ -77,9 +78,9 @@ internal static class BackupActions
 
     public static async Task RestoreBackupAsync(MainWindow window)
     {
-        var picker = new Microsoft.Windows.Storage.Pickers.FileOpenPicker(window.AppWindow.Id)
+        var picker = new FileOpenPicker(window.AppWindow.Id)
         {
-            SuggestedStartLocation = Microsoft.Windows.Storage.Pickers.PickerLocationId.DocumentsLibrary
+            SuggestedStartLocation = PickerLocationId.DocumentsLibrary
         };
         picker.FileTypeFilter.Add(".json");
 
@@ -174,10 +175,10 @@ internal static class BackupActions
     /// <summary>Asks for a folder. Returns null when the user cancels.</summary>
     public static async Task<string?> PickFolderAsync(MainWindow window, string commitText)
     {
-        var picker = new Microsoft.Windows.Storage.Pickers.FolderPicker(window.AppWindow.Id)
+        var picker = new FolderPicker(window.AppWindow.Id)
         {
             CommitButtonText = commitText,
-            SuggestedStartLocation = Microsoft.Windows.Storage.Pickers.PickerLocationId.ComputerFolder
+            SuggestedStartLocation = PickerLocationId.ComputerFolder
         };
         var chosen = await picker.PickSingleFolderAsync();
         return chosen?.Path;

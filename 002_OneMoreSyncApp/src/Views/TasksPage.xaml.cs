@@ -119,7 +119,7 @@ public sealed partial class TasksPage : Page
         if (DemoPaths.Active)
         {
             SearchBox.KeyboardAcceleratorPlacementMode =
-                Microsoft.UI.Xaml.Input.KeyboardAcceleratorPlacementMode.Hidden;
+                KeyboardAcceleratorPlacementMode.Hidden;
         }
 
         // The list reads _rows directly, so adding, removing or reordering rows updates it without
